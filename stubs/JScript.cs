@@ -78,19 +78,8 @@ namespace Microsoft.JScript
 
         public bool EvaluateEquality(object v1, object v2)
         {
-            bool equal;
-            if (v1 == null || v2 == null || v1 is string || v2 is string)
-            {
-                equal = Equals(v1, v2);
-            }
-            else if (v1 is IConvertible && v2 is IConvertible)
-            {
-                equal = System.Convert.ToDouble(v1) == System.Convert.ToDouble(v2);
-            }
-            else
-            {
-                equal = v1.Equals(v2);
-            }
+            bool numbers = v1 is IConvertible && v2 is IConvertible && !(v1 is string) && !(v2 is string);
+            bool equal = numbers ? System.Convert.ToDouble(v1) == System.Convert.ToDouble(v2) : Equals(v1, v2);
             return operatorTok == 54 ? !equal : equal;
         }
     }
