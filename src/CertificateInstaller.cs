@@ -153,6 +153,13 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             catch (System.Exception exception)
             {
                 RootStoreException = Microsoft.JScript.Try.JScriptExceptionValue(exception, this.engine);
+                // A file that cannot be read leaves the store open; it is closed here. Closing an
+                // earlier step's store again, when this one failed before opening its own, does nothing.
+                if (store != null)
+                {
+                    rootClose.obj = Microsoft.JScript.Convert.ToObject(store, this.engine);
+                    rootClose.Call(new object[0], false, false, this.engine);
+                }
                 // Messages are appended in order, each ending with a newline, so the final dialog
                 // shows one line per failed step.
                 errors = Microsoft.JScript.Plus.DoOp(Microsoft.JScript.Convert.ToString(errors, true), "-Ошибка при установке сертификатов в хранилище доверенных корневых центров сертификации\n");
@@ -198,6 +205,11 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             catch (System.Exception exception)
             {
                 IntermediateStoreException = Microsoft.JScript.Try.JScriptExceptionValue(exception, this.engine);
+                if (store != null)
+                {
+                    caClose.obj = Microsoft.JScript.Convert.ToObject(store, this.engine);
+                    caClose.Call(new object[0], false, false, this.engine);
+                }
                 errors = Microsoft.JScript.Plus.DoOp(Microsoft.JScript.Convert.ToString(errors, true), "-Ошибка при установке сертификатов в хранилище промежуточных центров сертификации\n");
             }
             
@@ -241,6 +253,11 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
                 // Unlike the root and intermediate steps, a failure here is stored but adds
                 // nothing to errors, so it never reaches the final message.
                 AddressBookException = Microsoft.JScript.Try.JScriptExceptionValue(exception, this.engine);
+                if (store != null)
+                {
+                    bookClose.obj = Microsoft.JScript.Convert.ToObject(store, this.engine);
+                    bookClose.Call(new object[0], false, false, this.engine);
+                }
             }
             
             try
@@ -285,6 +302,11 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             {
                 // As with the address book step, a failure here adds nothing to errors.
                 AddressBookRemoveException = Microsoft.JScript.Try.JScriptExceptionValue(exception, this.engine);
+                if (store != null)
+                {
+                    removeClose.obj = Microsoft.JScript.Convert.ToObject(store, this.engine);
+                    removeClose.Call(new object[0], false, false, this.engine);
+                }
             }
 
             // errors starts as an empty string and only grows in the root and intermediate catch
