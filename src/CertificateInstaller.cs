@@ -8,8 +8,8 @@ using System.Security.Cryptography.X509Certificates;
 public class CertificateInstaller : Microsoft.JScript.GlobalScope
 {
     /// <summary>
-    /// The JScript-style globals below hold state between the steps. Path, store, cert, Folder and
-    /// FileEnumerator are reused and overwritten by each store step in turn.
+    /// The JScript-style globals below hold state between the steps. FolderPath, store, cert, Folder
+    /// and FileEnumerator are reused and overwritten by each store step in turn.
     /// </summary>
     public static object ConfirmAnswer;
     
@@ -21,7 +21,7 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
     
     public static object errors;
     
-    public static object Path2;
+    public static object FolderPath;
     
     public static object Folder;
     
@@ -113,10 +113,10 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             {
                 // A missing ROOT folder makes GetFolder throw; that is caught below and recorded
                 // as a root store error.
-                Path2 = Microsoft.JScript.Convert.ToString(Path, true) + "\\ROOT";
+                FolderPath = Microsoft.JScript.Convert.ToString(Path, true) + "\\ROOT";
                 rootGetFolder.obj = Microsoft.JScript.Convert.ToObject(FileSystemObject, this.engine);
                 Folder = rootGetFolder.Call(new object[] {
-                                Path2}, false, false, this.engine);
+                                FolderPath}, false, false, this.engine);
                 rootFiles.obj = Microsoft.JScript.Convert.ToObject(Folder, this.engine);
                 FileEnumerator = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new object[] {
                                         rootFiles.GetNonMissingValue()});
@@ -169,10 +169,10 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             // the later ones from running.
             try
             {
-                Path2 = Microsoft.JScript.Convert.ToString(Path, true) + "\\CA";
+                FolderPath = Microsoft.JScript.Convert.ToString(Path, true) + "\\CA";
                 caGetFolder.obj = Microsoft.JScript.Convert.ToObject(FileSystemObject, this.engine);
                 Folder = caGetFolder.Call(new object[] {
-                                Path2}, false, false, this.engine);
+                                FolderPath}, false, false, this.engine);
                 caFiles.obj = Microsoft.JScript.Convert.ToObject(Folder, this.engine);
                 FileEnumerator = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new object[] {
                                         caFiles.GetNonMissingValue()});
@@ -215,10 +215,10 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             
             try
             {
-                Path2 = Microsoft.JScript.Convert.ToString(Path, true) + "\\AddressBook";
+                FolderPath = Microsoft.JScript.Convert.ToString(Path, true) + "\\AddressBook";
                 bookGetFolder.obj = Microsoft.JScript.Convert.ToObject(FileSystemObject, this.engine);
                 Folder = bookGetFolder.Call(new object[] {
-                                Path2}, false, false, this.engine);
+                                FolderPath}, false, false, this.engine);
                 bookFiles.obj = Microsoft.JScript.Convert.ToObject(Folder, this.engine);
                 FileEnumerator = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new object[] {
                                         bookFiles.GetNonMissingValue()});
@@ -264,10 +264,10 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
             {
                 // Removal runs after the address book additions, so a certificate file present in
                 // both AddressBook and AddressBookRemove ends up absent from the address book.
-                Path2 = Microsoft.JScript.Convert.ToString(Path, true) + "\\AddressBookRemove";
+                FolderPath = Microsoft.JScript.Convert.ToString(Path, true) + "\\AddressBookRemove";
                 removeGetFolder.obj = Microsoft.JScript.Convert.ToObject(FileSystemObject, this.engine);
                 Folder = removeGetFolder.Call(new object[] {
-                                Path2}, false, false, this.engine);
+                                FolderPath}, false, false, this.engine);
                 removeFiles.obj = Microsoft.JScript.Convert.ToObject(Folder, this.engine);
                 FileEnumerator = Microsoft.JScript.GlobalObject.Enumerator.CreateInstance(new object[] {
                                         removeFiles.GetNonMissingValue()});
