@@ -95,7 +95,7 @@ public class CertificateInstaller : Microsoft.JScript.GlobalScope
         Microsoft.JScript.LateBinding removeRemove = new Microsoft.JScript.LateBinding("Remove");
         Microsoft.JScript.LateBinding removeClose = new Microsoft.JScript.LateBinding("Close");
         Microsoft.JScript.Equality errorsCheck = new Microsoft.JScript.Equality(54);
-        ConfirmAnswer = System.Windows.Forms.MessageBox.Show("Данная программа установит сертификаты УЦ на ваш компьютер. Вы хотите продолжить?", "" +
+        ConfirmAnswer = System.Windows.Forms.MessageBox.Show("Данная программа установит сертификаты УЦ на ваш компьютер. Вы хотите продолжить?",
                         "Установка сертификатов", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Warning);
         // Only a Yes answer proceeds. Closing the dialog or answering No skips every step.
         if (answerCheck.EvaluateEquality(ConfirmAnswer, System.Windows.Forms.DialogResult.Yes))
